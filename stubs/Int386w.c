@@ -192,11 +192,10 @@ unsigned ExitGoal(unsigned id)
   return 1;
 }
 
-/* The engine serves the whole process, so halting only closes the open query;
-   it is safe from the finalizer's thread. */
+/* The engine serves the whole process and every VisiruleAnalyzer in it, so
+   halting, which a finalizer may call from its own thread amid another
+   analyzer's query, leaves the engine and its query as they are. */
 unsigned HaltProlog(unsigned id)
 {
-  if (engine)
-    ExitGoal(id);
   return 1;
 }

@@ -24,10 +24,10 @@ setfilepath(Dir) :-
 
 % File is read in the directory that setfilepath/1 set.
 load_model(File) :-
-    file_base_name(File, Base),
-    setup_call_cleanup(open(Base, read, In), read_terms(In, Terms), close(In)),
     retractall(box(_, _, _, _, _, _, _)),
     retractall(link(_, _, _)),
+    file_base_name(File, Base),
+    setup_call_cleanup(open(Base, read, In), read_terms(In, Terms), close(In)),
     forall(( member(Term, Terms),
              functor(Term, Name, Arity),
              memberchk(Name/Arity, [box/7, link/3]) ),
