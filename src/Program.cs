@@ -149,6 +149,7 @@ namespace executeLPA
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                throw;
             }
             
             return retval;

@@ -145,6 +145,10 @@ namespace executeLPA
         public List<string> getQuestions()
         {
             String data = callOneGoal("get_questions");
+            if (data[0] == 'E' || data[0] == 'F')
+            {
+                return new List<string>();
+            }
             data = data.Substring(8);
             string[] questions = data.Split('\u0002');
             
@@ -245,6 +249,7 @@ namespace executeLPA
                         pth.StartCap = LineCap.Flat;
                         pth.EndCap = LineCap.Flat;
                         g.DrawLines(pth, pt.ToArray());
+                        pth.Dispose();
                     }
                     catch
                     {
@@ -315,6 +320,7 @@ namespace executeLPA
                     stringFormat.Alignment = StringAlignment.Center;
                     g.DrawString(label, vr_properties.font, vr_properties.textBrush,
                         new RectangleF(x1, y1, w, h), stringFormat);
+                    stringFormat.Dispose();
 
                     node_response = vr.callGoal();
                 }
@@ -347,7 +353,9 @@ namespace executeLPA
 
             foreach (object field in row.ItemArray)
             {
-                if (field.GetType().Equals(typeof(string)))
+                // all but numbers go in as atoms: strings, empty cells, booleans, dates
+                TypeCode type = Type.GetTypeCode(field.GetType());
+                if (type < TypeCode.SByte || type > TypeCode.Decimal)
                 {
                     quotedData.Add(prolog.atom(field.ToString()));
                 }
@@ -397,7 +405,7 @@ namespace executeLPA
             string x = vr.initGoal(goal + " . ");
             if (x[0] == 'E')
             {
-                return "initGoal Error: " + x;
+                return x;
             }
 
             x = vr.callGoal();

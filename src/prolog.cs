@@ -6,7 +6,7 @@ namespace executeLPA
     {
         public static string str(string p)
         {
-            return "`" + p + "`";
+            return "`" + p.Replace("`", "``") + "`";
         }
 
         public static string atom(string p)
@@ -26,7 +26,7 @@ namespace executeLPA
 
         public static string arglist(List<string> args)
         {
-            string retval = args[0];
+            string retval = args.Count > 0 ? args[0] : "";
             for (int i = 1; i < args.Count; i++)
             {
                 retval = retval + ", " + args[i];

@@ -38,6 +38,14 @@ namespace executeLPA.Tests
             DataTable result = vr.runAgainstRow(table.Rows[1], schema, mapping);
             Assert.Equal(1, result.Rows.Count);
             Assert.Equal("Medium risk", result.Rows[0]["result"]);
+
+            // an empty cell is a value too; with no mapping no question is answered;
+            // a goal that doesn't parse is an error
+            table.Rows[1]["name"] = System.DBNull.Value;
+            Assert.Equal("Medium risk", vr.runAgainstRow(table.Rows[1], schema, mapping).Rows[0]["result"]);
+            Assert.Equal("FAIL", vr.runAgainstRow(table.Rows[1], schema, new List<string>()).Rows[0]["result"]);
+            Assert.StartsWith("ERROR ",
+                (string)vr.runAgainstRow(table.Rows[1], schema, new List<string> { "how_old = " }).Rows[0]["result"]);
         }
 
         [Fact]
