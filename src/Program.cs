@@ -37,7 +37,7 @@ namespace executeLPA
                         if (intable.Rows.Count > 0)
                         {
                             //load the model
-                            String ResponseData = LoadFiles(model_directory);
+                            LoadFiles(model_directory);
 
                             List<string> schema = new List<string>();
                             foreach (DataColumn column in intable.Columns)
@@ -70,7 +70,7 @@ namespace executeLPA
                 if (args[0] == "getQuestions")
                 {
                     string filepath = args[1];
-                    string ResponseData = vranalyzer.loadFiles(filepath);
+                    vranalyzer.loadFiles(filepath);
 
                     List<string> question_list = vranalyzer.getQuestions();
                     string resp_data = string.Empty;

@@ -36,8 +36,7 @@ namespace executeLPA
 
         public static string term(string functor, List<string> args)
         {
-            string retval = functor + "(" + arglist(args) + ")";
-            return retval;
+            return functor + "(" + arglist(args) + ")";
         }
     }
 
